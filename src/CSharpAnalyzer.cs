@@ -118,10 +118,11 @@ internal sealed partial class CSharpAnalyzer
             else
             {
                 // `return` statements inside nested lambdas or local functions also appear among
-                // the descendants. The First ancestor check keeps only those that belong to this
-                // method.
+                // the descendants. The nearest method, local function or lambda above each one
+                // keeps only those that belong to this method.
                 returns = method.Body?.DescendantNodes().OfType<ReturnStatementSyntax>()
-                    .Where(r => r.Ancestors().OfType<MethodDeclarationSyntax>().First() == method)
+                    .Where(r => r.Ancestors().First(a => a is MethodDeclarationSyntax or LocalFunctionStatementSyntax
+                        or AnonymousFunctionExpressionSyntax) == method)
                     .Select(r => r.Expression)
                     .OfType<ExpressionSyntax>()
                     .ToList() ?? [];
@@ -333,10 +334,10 @@ internal sealed partial class CSharpAnalyzer
         SyntaxNode statement, string? sinkName, SqlString sql, bool executed, string? note)
     {
         List<DynPart> parts = sql.RiskyParts.ToList();
-        List<DynPart> identifier = parts.Where(p => p.Position is PartPosition.Identifier or PartPosition.ObjectName).ToList();
+        List<DynPart> identifier = parts.Where(p => p.Position is PartPosition.Identifier or PartPosition.Sort).ToList();
         // Rule choice: an unexecuted text gets DynamicSqlBuilt. An executed one gets
-        // DynamicIdentifier as soon as any risky part sits where a table or column name stands,
-        // and DynamicSqlExecuted otherwise.
+        // DynamicIdentifier as soon as any risky part sits where a table, column or sort name
+        // stands, and DynamicSqlExecuted otherwise.
         Rule rule = !executed ? Rules.DynamicSqlBuilt : identifier.Count > 0 ? Rules.DynamicIdentifier : Rules.DynamicSqlExecuted;
 
         // parts is not empty here because callers only pass risky strings. Origin is ordered so
@@ -1025,6 +1026,31 @@ internal sealed partial class CSharpAnalyzer
         /// </summary>
         private static bool IsTypedSafe(SqlString s) => !s.IsRisky && s.SafeParts > 0 && s.Template.ToString() == "0";
 
+        /// <summary>
+        /// Elemente von Arrays, Sammlungen und Initialisierern werden wie bei string.Join als Alternativen
+        /// vereinigt; ein Objekt-Initialisierer oder eine Erzeugung ohne Elemente liefert keinen Text.
+        /// </summary>
+        private SqlString ClassifyCollection(ExpressionSyntax expression, int depth)
+        {
+            InitializerExpressionSyntax? initializer = expression switch
+            {
+                BaseObjectCreationExpressionSyntax creation => creation.Initializer,
+                ArrayCreationExpressionSyntax array => array.Initializer,
+                ImplicitArrayCreationExpressionSyntax array => array.Initializer,
+                _ => expression as InitializerExpressionSyntax
+            };
+            IEnumerable<ExpressionSyntax> elements = expression is CollectionExpressionSyntax collection
+                ? collection.Elements.Select(e => e switch
+                {
+                    ExpressionElementSyntax element => element.Expression,
+                    SpreadElementSyntax spread => spread.Expression,
+                    _ => null
+                }).OfType<ExpressionSyntax>()
+                : initializer == null || initializer.IsKind(SyntaxKind.ObjectInitializerExpression) ? [] : initializer.Expressions;
+            List<SqlString> branches = elements.Select(e => Classify(e, depth + 1)).ToList();
+            return branches.Count == 0 ? Safe() : SqlString.Merge(Short(expression), LineOf(expression), branches);
+        }
+
         private SqlString ClassifyInvocation(InvocationExpressionSyntax invocation, int depth)
         {
             string? name = MethodName(invocation.Expression);
@@ -1111,6 +1137,13 @@ internal sealed partial class CSharpAnalyzer
                 return inner.IsRisky ? Unknown(invocation, Origin.Escaped) : inner;
             }
 
+            // StringBuilder-Kette; vor den durchreichenden Verfahren, da ToString auch dort steht
+            if (name == "ToString" && receiver is InvocationExpressionSyntax chained &&
+                MethodName(chained.Expression) is "Append" or "AppendLine" or "AppendFormat")
+            {
+                return ClassifyAppendChain(chained, depth);
+            }
+
             // Zeichenketten-Verfahren, die den Inhalt des Empfängers weitergeben
             if (receiver != null && name != null && PassThroughMethods.Contains(name))
             {
@@ -1125,13 +1158,6 @@ internal sealed partial class CSharpAnalyzer
                 // ToString with a format argument on a non-risky value, as in
                 // `d.ToString("yyyy")`, yields formatted data and counts as safe.
                 return name == "ToString" && args.Count > 0 && !inner.IsRisky ? Safe() : inner;
-            }
-
-            // StringBuilder-Kette
-            if (name == "ToString" && receiver is InvocationExpressionSyntax chained &&
-                MethodName(chained.Expression) is "Append" or "AppendLine" or "AppendFormat")
-            {
-                return ClassifyAppendChain(chained, depth);
             }
 
             return Unknown(invocation, Origin.Call);
@@ -1628,7 +1654,8 @@ internal sealed partial class CSharpAnalyzer
             foreach (InvocationExpressionSyntax append in _scope!.DescendantNodes().OfType<InvocationExpressionSyntax>()
                          .Where(i => i.SpanStart < _position &&
                                      MethodName(i.Expression) is "Append" or "AppendLine" or "AppendFormat" or "AppendJoin" or "Insert" &&
-                                     RootIdentifier(((MemberAccessExpressionSyntax)i.Expression).Expression)?.Identifier.Text == name)
+                                     i.Expression is MemberAccessExpressionSyntax member &&
+                                     RootIdentifier(member.Expression)?.Identifier.Text == name)
                          .OrderBy(i => i.ArgumentList.SpanStart))
             {
                 result.Append(ClassifyAppend(append, depth));

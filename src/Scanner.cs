@@ -47,9 +47,6 @@ public static class Scanner
         var sqlFiles = files.Where(file =>
             file.EndsWith(".sql", StringComparison.OrdinalIgnoreCase)).ToList();
 
-        // The total counts every enumerated file, while progress only advances for languages that
-        // are enabled and for files that were parsed, so done can stay below total.
-        var total = csFiles.Count + vbFiles.Count + sqlFiles.Count;
         var done = 0;
 
         // --- Phase 1: independent syntax read ----------------------------
@@ -63,8 +60,8 @@ public static class Scanner
                     var text = ReadText(file);
                     var lines = SplitLines(text);
                     // A file-level suppression marker drops the file before parsing, so it
-                    // contributes neither findings nor wrapper knowledge, nor does it advance
-                    // progress.
+                    // contributes neither findings nor wrapper knowledge, nor does it count in
+                    // the progress total.
                     if (Suppression.IsFileSuppressed(lines))
                     {
                         return;
@@ -107,6 +104,11 @@ public static class Scanner
                     errors.Add($"{Relative(baseDirectory, file)}: {ex.Message}");
                 }
             });
+
+        // Progress advances once for each parsed file of an enabled language and each SQL file, so
+        // the total is counted after parsing; file-suppressed and unreadable code files are left out.
+        var total = (options.ScanCSharp ? parsed.Count : 0) + (options.ScanVisualBasic ? parsedVb.Count : 0)
+                  + (options.ScanSql ? sqlFiles.Count : 0);
 
         // --- Phase 2: knowledge + return classification ------------------
         var knowledge = new CSharpKnowledge();
@@ -260,6 +262,7 @@ public static class Scanner
                         var lines = SplitLines(text);
                         if (Suppression.IsFileSuppressed(lines))
                         {
+                            progress?.Report(new ScanProgress(Interlocked.Increment(ref done), total, relative));
                             return;
                         }
                         var scriptErrors = new List<string>();
@@ -424,10 +427,11 @@ public static class Scanner
     {
         if (pattern.Contains('*'))
         {
-            // "**" becomes ".*" and may cross folder boundaries, while a single "*" stays within
-            // one path segment; "**" is replaced first so its escaped form is not split into two
-            // single stars.
+            // "**/" stands for any number of folders, none included, and "**" elsewhere becomes
+            // ".*"; both may cross folder boundaries, while a single "*" stays within one path
+            // segment. "**" is replaced first so its escaped form is not split into two single stars.
             var regex = "^" + Regex.Escape(pattern)
+                .Replace(@"\*\*/", "(.*/)?")
                 .Replace(@"\*\*", ".*")
                 .Replace(@"\*", "[^/]*") + "$";
             // A wildcard pattern can match either the full relative path or the bare name, so

@@ -23,14 +23,14 @@ internal sealed class SqlString
     public int FirstLine { get; set; } = -1;
 
     /// <summary>
-    /// Parts only ever hold non-constant origins, so Origin.Call and above count as risky; lower
-    /// non-constant origins stay recorded but do not make the statement risky.
+    /// Parts only ever hold non-constant origins, so Origin.Member and above count as risky;
+    /// escaped values stay recorded but do not make the statement risky.
     /// </summary>
-    public bool IsRisky => Parts.Any(p => p.Origin >= Origin.Call);
+    public bool IsRisky => Parts.Any(p => p.Origin >= Origin.Member);
 
     public Origin Worst => Parts.Count == 0 ? Origin.Constant : Parts.Max(p => p.Origin);
 
-    public IEnumerable<DynPart> RiskyParts => Parts.Where(p => p.Origin >= Origin.Call);
+    public IEnumerable<DynPart> RiskyParts => Parts.Where(p => p.Origin >= Origin.Member);
 
     public static SqlString Constant(string text)
     {
@@ -61,8 +61,8 @@ internal sealed class SqlString
         // A safe value is written as the literal 0 so the template still reads as SQL; only unsafe
         // values get a placeholder and a Parts entry, keeping placeholders and Parts in the same
         // order.
-        Template.Append(part.Origin <= Origin.Constant ? "0" : Placeholder.ToString());
-        if (part.Origin > Origin.Constant) Parts.Add(part);
+        Template.Append(part.Origin <= Origin.SafeType ? "0" : Placeholder.ToString());
+        if (part.Origin > Origin.SafeType) Parts.Add(part);
         else SafeParts++;
     }
 

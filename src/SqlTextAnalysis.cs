@@ -38,12 +38,12 @@ internal static class SqlTextAnalysis
     /// <summary>
     /// Gibt an, ob die Verkettung nach ihren festen Textteilen eine SQL-Anweisung ergibt.
     /// </summary>
-    public static bool LooksLikeSql(string template, bool strong)
+    public static bool LooksLikeSql(string template, bool strict = false)
     {
         // Placeholders become an ordinary letter so word boundaries and \w patterns still match
         // around inserted values.
         var text = template.Replace(SqlString.Placeholder, 'x');
-        return StrongSql.IsMatch(text) || (!strong && WeakSql.IsMatch(text));
+        return StrongSql.IsMatch(text) || (!strict && WeakSql.IsMatch(text));
     }
 
     /// <summary>

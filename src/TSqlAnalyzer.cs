@@ -15,7 +15,7 @@ internal static class TSqlAnalyzer
     private static readonly Regex SqlCmdVariable = new Regex(@"\$\((\w+)\)", RegexOptions.Compiled);
 
     private static readonly Regex SqlCmdCommand = new Regex(
-        @"^\s*:(setvar|r|on|connect|out|error)\b.*$", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Multiline);
+        @"^[ \t]*:(setvar|r|on|connect|out|error)\b.*$", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
     private static readonly Regex ExecFallback = new Regex(
         @"\bEXEC(UTE)?\s*\(\s*(@\w+|N?'[^']*'\s*\+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);

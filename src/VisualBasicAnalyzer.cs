@@ -151,8 +151,10 @@ internal sealed partial class VisualBasicAnalyzer
                 continue; // Typen wie Integer werden schon bei der Verwendung geprüft
             var name = declaration.Identifier.ValueText;
             // Return values include both Return statements and assignments to the function's own
-            // name, the Visual Basic form of a return value.
+            // name, the Visual Basic form of a return value. A Return inside a lambda belongs to
+            // the lambda, not to the function.
             var returns = method.DescendantNodes().OfType<ReturnStatementSyntax>()
+                .Where(r => r.Ancestors().First(a => a is MethodBlockBaseSyntax or LambdaExpressionSyntax) == method)
                 .Select(r => r.Expression)
                 .Concat(method.DescendantNodes().OfType<AssignmentStatementSyntax>()
                     .Where(a => a.Left is IdentifierNameSyntax l && Names.Equals(l.Identifier.ValueText, name))
@@ -228,7 +230,7 @@ internal sealed partial class VisualBasicAnalyzer
                     StatementOf(sink.Node), sink.Name, sink.Note, wrapped));
                 continue;
             }
-            var looksLikeSql = SqlTextAnalysis.LooksLikeSql(sql.Template.ToString(), query: false);
+            var looksLikeSql = SqlTextAnalysis.LooksLikeSql(sql.Template.ToString(), strict: false);
             // Strict sinks need text that looks like SQL. The other sinks only need some constant
             // text, because their own name already marks them as database commands.
             if (sink.Strict ? !looksLikeSql : !sql.HasConstantText)
@@ -236,7 +238,7 @@ internal sealed partial class VisualBasicAnalyzer
             // Positions are resolved only for findings that are kept, so values dropped above
             // never pay for it.
             sql.ResolvePositions();
-            findings.Add(BuildFinding(file.Path, file.RelativePath, file.Lines, sink.Node, StatementOf(sink.Node), sink.Name, sql, sensitive: true, note: sink.Note));
+            findings.Add(BuildFinding(file.Path, file.RelativePath, file.Lines, sink.Node, StatementOf(sink.Node), sink.Name, sql, executed: true, note: sink.Note));
         }
 
         if (!includeUnexecuted)
@@ -265,12 +267,47 @@ internal sealed partial class VisualBasicAnalyzer
             // Later candidates inside this expression are claimed too, so a nested interpolation
             // is not reported again on its own.
             claimed.UnionWith(query.Visited);
-            if (!sql.IsRisky || !SqlTextAnalysis.LooksLikeSql(sql.Template.ToString(), query: true))
+            if (!sql.IsRisky || !SqlTextAnalysis.LooksLikeSql(sql.Template.ToString(), strict: true))
                 continue;
             sql.ResolvePositions();
-            findings.Add(BuildFinding(file.Path, file.RelativePath, file.Lines, node, StatementOf(node), null, sql, sensitive: false, note: null));
+            findings.Add(BuildFinding(file.Path, file.RelativePath, file.Lines, node, StatementOf(node), null, sql, executed: false, note: null));
         }
         return findings;
+    }
+
+    /// <summary>Liegt der Knoten in einem HTTP-Endpunkt (Controller-Aktion, PageModel, Hub, WebMethod, Map…-Lambda)?</summary>
+    private static bool IsEntryPoint(SyntaxNode node)
+    {
+        foreach (var ancestor in node.Ancestors())
+        {
+            // Lambda als Argument eines Map…-Aufrufs
+            if (ancestor is LambdaExpressionSyntax { Parent: SimpleArgumentSyntax { Parent.Parent: InvocationExpressionSyntax invocation } }
+                && MethodName(invocation) is { } map && map.StartsWith("Map", StringComparison.OrdinalIgnoreCase))
+                return true;
+            if (ancestor is MethodBlockSyntax method)
+            {
+                // The first method block above the node decides. Without an access modifier a VB
+                // method is public; any other modifier makes it no endpoint.
+                if (method.SubOrFunctionStatement.Modifiers.Any(m => m.IsKind(SyntaxKind.PrivateKeyword)
+                        || m.IsKind(SyntaxKind.ProtectedKeyword) || m.IsKind(SyntaxKind.FriendKeyword)))
+                    return false;
+                if (method.SubOrFunctionStatement.AttributeLists.SelectMany(l => l.Attributes).Select(a => a.Name.ToString())
+                        .Any(a => a.StartsWith("Http", StringComparison.OrdinalIgnoreCase) || Names.Equals(a, "Route") || Names.Equals(a, "WebMethod")))
+                    return true;
+                var owner = method.Parent as TypeBlockSyntax;
+                var typeName = owner?.BlockStatement.Identifier.ValueText ?? "";
+                // A qualified base such as System.Web.Mvc.Controller counts by its last part.
+                var bases = owner?.Inherits.SelectMany(i => i.Types).Select(t => t.ToString().Split('.').Last()) ?? [];
+                return typeName.EndsWith("Controller", StringComparison.OrdinalIgnoreCase)
+                    || typeName.EndsWith("PageModel", StringComparison.OrdinalIgnoreCase)
+                    || typeName.EndsWith("Hub", StringComparison.OrdinalIgnoreCase)
+                    || bases.Any(b => new[] { "Controller", "ControllerBase", "PageModel", "Page", "Hub", "WebService" }.Contains(b, Names));
+            }
+            // Reaching a type boundary first means the node is not inside an endpoint method.
+            if (ancestor is TypeBlockSyntax)
+                return false;
+        }
+        return false;
     }
 
     private static SyntaxNode StatementOf(SyntaxNode node) => node.AncestorsAndSelf().FirstOrDefault(a => a is StatementSyntax) ?? node;
@@ -1117,7 +1154,7 @@ internal sealed partial class VisualBasicAnalyzer
             // have no Private modifier and always count as external.
             var looksPrivate = method is not null && method.Parent is not InterfaceBlockSyntax
                 && method.Modifiers.Any(m => m.IsKind(SyntaxKind.PrivateKeyword));
-            var origin = looksPrivate ? Origin.PrivateMethodParameter : Origin.MethodParameter;
+            var origin = looksPrivate ? Origin.Member : Origin.Parameter;
             var note = looksPrivate && direct ? $"{Short(node)} (Parameter einer privaten Methode)" : Short(node);
             var clauseType = parameter.AsClause?.Type.ToString();
             var typeName = clauseType is null ? null
