@@ -53,8 +53,9 @@ internal static class TSqlAnalyzer
             errors.Add($"{relativePath}: T-SQL in Zeile {from + 1}–{to + 1} nicht lesbar (Zeile {firstError.Line}: {firstError.Message}); dort nur einfache Suche nach EXEC(…).");
             unparsedBatches.Add((from, to));
             // The lines are emptied but kept in the array, so later lines keep their numbers and
-            // parse positions still match the original file.
-            for (int i = from; i <= to; i++) preprocessedLines[i] = "";
+            // parse positions still match the original file. The closing GO stays, so the next
+            // broken batch does not reach back over this one.
+            for (int i = from; i <= to; i++) if (!GoLine.IsMatch(preprocessedLines[i].TrimEnd('\r'))) preprocessedLines[i] = "";
             script = null;
         }
 

@@ -185,6 +185,30 @@ public class RuleTests
     }
 
     [Fact]
+    public void TwoUnreadableBatches_AreReportedWithTheirOwnLines()
+    {
+        using var folder = new ScanFolder(("two.sql", """
+            SELECT 1
+            GO
+            DECLARE @sql nvarchar(max) = N'x';
+            EXEC(@sql);
+            SELECT FROM WHERE (((
+            GO
+            EXEC(@sql);
+            SELECT FROM (((
+            GO
+            SELECT 2
+            """));
+
+        var result = folder.Scan();
+
+        Assert.Equal(["SQLI010 Niedrig two.sql:4", "SQLI010 Niedrig two.sql:7"], ScanFolder.Hits(result));
+        Assert.Collection(result.Errors,
+            e => Assert.Contains("T-SQL in Zeile 3–6 nicht lesbar", e),
+            e => Assert.Contains("T-SQL in Zeile 7–9 nicht lesbar", e));
+    }
+
+    [Fact]
     public void Progress_EndsAtItsTotal_WithALanguageOffAndAFileSuppressed()
     {
         using var folder = new ScanFolder(
