@@ -626,9 +626,9 @@ internal sealed partial class CSharpAnalyzer
         {
             if (node is AssignmentExpressionSyntax assignment)
             {
-                // Compound assignments such as `CommandText += …` create no sink. The plain
-                // assignment that ends the chain does.
-                if (!assignment.IsKind(SyntaxKind.SimpleAssignmentExpression))
+                // `CommandText += …` executes the appended text too, so it counts like the plain
+                // assignment. Other compound assignments create no sink.
+                if (!assignment.IsKind(SyntaxKind.SimpleAssignmentExpression) && !assignment.IsKind(SyntaxKind.AddAssignmentExpression))
                 {
                     continue;
                 }

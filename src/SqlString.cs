@@ -102,7 +102,7 @@ internal sealed class SqlString
         merged.AppendPart(new DynPart(display, worst.Origin, line, worst.ParameterName));
         // Comparison is by reference, since DynPart has a settable Position that would make record
         // equality fragile; identical-valued parts from other branches are still kept.
-        foreach (var p in all.SelectMany(b => b.RiskyParts).Where(p => p != worst))
+        foreach (var p in all.SelectMany(b => b.RiskyParts).Where(p => !ReferenceEquals(p, worst)))
             merged.Parts.Add(p with { HasPlaceholder = false });
         return merged;
     }

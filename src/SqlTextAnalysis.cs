@@ -16,7 +16,7 @@ internal static class SqlTextAnalysis
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex WeakSql = new(
-        @"\b(WHERE|ORDER\s+BY|GROUP\s+BY|INNER\s+JOIN|LEFT\s+JOIN|VALUES\s*\(|HAVING)\b",
+        @"\b(WHERE|ORDER\s+BY|GROUP\s+BY|INNER\s+JOIN|LEFT\s+JOIN|HAVING)\b|\bVALUES\s*\(",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex SortBefore = new(@"\b(ORDER|GROUP|PARTITION)\s+BY\b[^;()']*$",

@@ -315,9 +315,10 @@ internal static class TSqlAnalyzer
             {
                 case "QUOTENAME":
                     return Safe(line); // bracketed identifier, injection safe
-                // The match needs the second argument to be exactly one apostrophe. The third
-                // argument is not checked, so any REPLACE of ' counts as escaping.
-                case "REPLACE" when function.Parameters.Count >= 2 && function.Parameters[1] is StringLiteral { Value: "'" }:
+                // The match needs the second argument to be exactly one apostrophe and the third
+                // exactly two, so only the doubling of ' counts as escaping.
+                case "REPLACE" when function.Parameters.Count >= 3 && function.Parameters[1] is StringLiteral { Value: "'" }
+                    && function.Parameters[2] is StringLiteral { Value: "''" }:
                     // REPLACE(x, '''', '''''): the classic escape procedure for string literals
                     // converts a simple apostrophe into two - injection safe.
                     SqlString inner = Classify(function.Parameters[0]);

@@ -379,7 +379,7 @@ internal sealed partial class VisualBasicAnalyzer
         {
             switch (node)
             {
-                case AssignmentStatementSyntax { RawKind: (int)SyntaxKind.SimpleAssignmentStatement } assignment:
+                case AssignmentStatementSyntax { RawKind: (int)SyntaxKind.SimpleAssignmentStatement or (int)SyntaxKind.ConcatenateAssignmentStatement or (int)SyntaxKind.AddAssignmentStatement } assignment:
                     {
                         var member = assignment.Left switch
                         {
@@ -1138,8 +1138,9 @@ internal sealed partial class VisualBasicAnalyzer
                 if (parameters?.Parameters.FirstOrDefault(p => Names.Equals(p.Identifier.Identifier.ValueText, name)) is { } parameter)
                     return parameter;
                 // The search stops at the first procedure, so a lambda's parameters are found
-                // before the method's, and an outer method is never reached.
-                if (ancestor is MethodBlockBaseSyntax)
+                // before the method's, and an outer method is never reached. An accessor goes on
+                // to its property, whose parameters it reads.
+                if (ancestor is MethodBlockBaseSyntax and not AccessorBlockSyntax)
                     break; // nicht über den Prozedurrand hinaus
             }
             return null;

@@ -21,6 +21,7 @@ public class JobTests
                     var label = "Sortiert per ORDER BY " + sort;
                     new SqlCommand(query).ExecuteScalar();
                     new SqlCommand("SELECT * FROM Orders WHERE Id = " + id).ExecuteScalar();
+                    cmd.CommandText += " AND City = '" + city + "'";
                     db.Users.FromSqlInterpolated($"SELECT * FROM Users WHERE Name = {name}");
                 }
             }
@@ -28,7 +29,8 @@ public class JobTests
 
         Assert.Equal(
             ["SQLI001 Hoch OrdersController.cs:5", "SQLI002 Hoch OrdersController.cs:7",
-             "SQLI003 Hoch OrdersController.cs:8", "SQLI004 Hoch OrdersController.cs:10"],
+             "SQLI003 Hoch OrdersController.cs:8", "SQLI004 Hoch OrdersController.cs:10",
+             "SQLI001 Hoch OrdersController.cs:12"],
             ScanFolder.Hits(folder.Scan()));
     }
 
@@ -46,6 +48,7 @@ public class JobTests
                     Dim label = "Sortiert per ORDER BY " & sort
                     Dim whole As New SqlCommand(statement)
                     Dim safe As New SqlCommand("SELECT * FROM Sales WHERE Id = " & id)
+                    safe.CommandText &= " AND Region = '" & region & "'"
                     Return cmd.ExecuteScalar()
                 End Function
             End Class
@@ -53,7 +56,8 @@ public class JobTests
 
         Assert.Equal(
             ["SQLI001 Hoch ReportsController.vb:5", "SQLI002 Hoch ReportsController.vb:6",
-             "SQLI003 Hoch ReportsController.vb:7", "SQLI004 Hoch ReportsController.vb:9"],
+             "SQLI003 Hoch ReportsController.vb:7", "SQLI004 Hoch ReportsController.vb:9",
+             "SQLI001 Hoch ReportsController.vb:11"],
             ScanFolder.Hits(folder.Scan()));
     }
 
