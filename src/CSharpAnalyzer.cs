@@ -475,13 +475,12 @@ internal sealed partial class CSharpAnalyzer
                     return true;
                 }
                 TypeDeclarationSyntax? owner = method.Parent as TypeDeclarationSyntax;
-                // Despite its name, baseTypes holds the class's own name. A class named like
-                // …Controller counts even without a listed base type.
-                string baseTypes = owner?.Identifier.Text ?? "";
+                // A class named like …Controller counts even without a listed base type.
+                string typeName = owner?.Identifier.Text ?? "";
                 IEnumerable<string> bases = owner?.BaseList?.Types.Select(t => t.Type.ToString()) ?? [];
-                return baseTypes.EndsWith("Controller", StringComparison.Ordinal)
-                    || baseTypes.EndsWith("PageModel", StringComparison.Ordinal)
-                    || baseTypes.EndsWith("Hub", StringComparison.Ordinal)
+                return typeName.EndsWith("Controller", StringComparison.Ordinal)
+                    || typeName.EndsWith("PageModel", StringComparison.Ordinal)
+                    || typeName.EndsWith("Hub", StringComparison.Ordinal)
                     || bases.Any(b => b is "Controller" or "ControllerBase" or "PageModel" or "Page" or "Hub" or "WebService");
             }
 
@@ -782,8 +781,8 @@ internal sealed partial class CSharpAnalyzer
         {
             // A static `SqlMapper.Query(conn, sql)` call passes the connection first, so the SQL
             // text is in the second argument.
-            bool static_ = invocation.Expression is MemberAccessExpressionSyntax { Expression: IdentifierNameSyntax { Identifier.Text: "SqlMapper" } };
-            int start = static_ ? 1 : 0;
+            bool isStaticCall = invocation.Expression is MemberAccessExpressionSyntax { Expression: IdentifierNameSyntax { Identifier.Text: "SqlMapper" } };
+            int start = isStaticCall ? 1 : 0;
             // If the argument at the expected position is named but neither sql nor commandText,
             // it is some other parameter and no sink is created.
             if (args.Count <= start || args[start].NameColon != null)
@@ -791,7 +790,7 @@ internal sealed partial class CSharpAnalyzer
                 return null;
             }
             // A bare `Query(…)` call without a receiver is too ambiguous to treat as Dapper.
-            if (!static_ && invocation.Expression is not MemberAccessExpressionSyntax)
+            if (!isStaticCall && invocation.Expression is not MemberAccessExpressionSyntax)
             {
                 return null;
             }

@@ -472,9 +472,9 @@ internal sealed partial class VisualBasicAnalyzer
             var sql = NamedArgument(invocation.ArgumentList, "sql", "commandText") ?? args[0]!;
             // The sink is trusted only for a connection-like receiver that does not mention cmd or
             // Command. Other receivers become strict, untrusted sinks.
-            var query = ConnectionLike.IsMatch(receiver) && !receiver.Contains("cmd", StringComparison.OrdinalIgnoreCase)
+            var connectionTarget = ConnectionLike.IsMatch(receiver) && !receiver.Contains("cmd", StringComparison.OrdinalIgnoreCase)
                 && !receiver.Contains("Command", StringComparison.OrdinalIgnoreCase);
-            return new Sink(invocation, method, sql, Strict: !query, Note: null, Trusted: query);
+            return new Sink(invocation, method, sql, Strict: !connectionTarget, Note: null, Trusted: connectionTarget);
         }
 
         if (knowledge.Wrappers.TryGetValue(method, out var wrappers))
@@ -1156,11 +1156,11 @@ internal sealed partial class VisualBasicAnalyzer
             var looksPrivate = method is not null && method.Parent is not InterfaceBlockSyntax
                 && method.Modifiers.Any(m => m.IsKind(SyntaxKind.PrivateKeyword));
             var origin = looksPrivate ? Origin.Member : Origin.Parameter;
-            var note = looksPrivate && direct ? $"{Short(node)} (Parameter einer privaten Methode)" : Short(node);
+            var display = looksPrivate && direct ? $"{Short(node)} (Parameter einer privaten Methode)" : Short(node);
             var clauseType = parameter.AsClause?.Type.ToString();
             var typeName = clauseType is null ? null
                 : Names.Equals(clauseType, "String") || Names.Equals(clauseType, "System.String") ? "string" : clauseType;
-            return SqlString.Single(new DynPart(note, origin, LineOf(node), name)
+            return SqlString.Single(new DynPart(display, origin, LineOf(node), name)
                 { IsDirectParameter = direct, TypeName = direct ? typeName : null });
         }
 
