@@ -62,8 +62,7 @@ internal static class SqlTextAnalysis
 
         // Only the current statement after the last semicolon is examined; with no semicolon
         // LastIndexOf gives -1 and the slice starts at 0.
-        var clause = before
-            [(before.LastIndexOf(';') + 1)..];
+        var clause = before[(before.LastIndexOf(';') + 1)..];
 
         // Sortierung und Sammelspalten nehmen keinen Wert und werden nicht mit Platzhaltern geschützt
         if (SortBefore.IsMatch(clause)) return PartPosition.Sort;

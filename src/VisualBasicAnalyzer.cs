@@ -366,7 +366,7 @@ internal sealed partial class VisualBasicAnalyzer
     };
 
     private static IReadOnlyList<ExpressionSyntax?> Arguments(ArgumentListSyntax? list) =>
-        list?.Arguments.Select(a => (ExpressionSyntax?)(a as SimpleArgumentSyntax)?.Expression).ToList() ?? [];
+        list?.Arguments.Select(a => (a as SimpleArgumentSyntax)?.Expression).ToList() ?? [];
 
     private static ExpressionSyntax? NamedArgument(ArgumentListSyntax? list, params string[] names) =>
         list?.Arguments.OfType<SimpleArgumentSyntax>().FirstOrDefault(a =>
@@ -595,7 +595,7 @@ internal sealed partial class VisualBasicAnalyzer
                     return ClassifyInvocation(invocation, depth);
                 case NameOfExpressionSyntax nameOf:
                     // nameof(A.B.C) gives "C"; that is the only text it can produce.
-                    return SqlString.Constant(((string)nameOf.Argument.ToString()).Split('.').Last());
+                    return SqlString.Constant(nameOf.Argument.ToString().Split('.').Last());
                 case GetTypeExpressionSyntax or TypeOfExpressionSyntax
                     or ObjectCreationExpressionSyntax or LambdaExpressionSyntax
                     or ArrayCreationExpressionSyntax or TupleExpressionSyntax:
@@ -614,7 +614,7 @@ internal sealed partial class VisualBasicAnalyzer
         }
 
         /// <summary>Ableitung einer Variablen oder eines Feldes über die zugewiesenen Werte.</summary>
-        private SqlString? ClassifyIdentifier(IdentifierNameSyntax identifier, int depth)
+        private SqlString ClassifyIdentifier(IdentifierNameSyntax identifier, int depth)
         {
             var name = identifier.Identifier.ValueText;
             // A copy is returned because callers append to the result, and that must not change
@@ -652,7 +652,7 @@ internal sealed partial class VisualBasicAnalyzer
             return Unknown(identifier, Origin.Member);
         }
 
-        private SqlString? ClassifyMember(MemberAccessExpressionSyntax member, int depth)
+        private SqlString ClassifyMember(MemberAccessExpressionSyntax member, int depth)
         {
             var accessed = member.Name.Identifier.ValueText;
             if (SafeMemberNames.Contains(accessed))
@@ -741,7 +741,7 @@ internal sealed partial class VisualBasicAnalyzer
             return Unknown(member, Origin.Member);
         }
 
-        private SqlString? ClassifyInvocation(InvocationExpressionSyntax invocation, int depth)
+        private SqlString ClassifyInvocation(InvocationExpressionSyntax invocation, int depth)
         {
             var method = MethodName(invocation);
             var args = Arguments(invocation.ArgumentList);
@@ -1090,7 +1090,7 @@ internal sealed partial class VisualBasicAnalyzer
         }
 
         /// <summary>StringBuilder-Inhalt (Anfangswert und Append/AppendFormat/AppendLine).</summary>
-        private SqlString? ClassifyStringBuilder(string name, VariableDeclaratorSyntax declarator, int depth)
+        private SqlString ClassifyStringBuilder(string name, VariableDeclaratorSyntax declarator, int depth)
         {
             var value = new SqlString();
             var creation = (declarator?.AsClause as AsNewClauseSyntax)?.NewExpression as ObjectCreationExpressionSyntax
